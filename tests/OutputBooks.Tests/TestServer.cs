@@ -14,6 +14,7 @@ namespace OutputBooks.Tests;
 public sealed class TestServer : IDisposable
 {
     private readonly HttpListener _listener = new();
+    public int                    Port { get; }
     public string                 Url { get; }
     public List<string>           Requests { get; } = new();
 
@@ -40,8 +41,6 @@ public sealed class TestServer : IDisposable
             }
         });
     }
-
-    public int Port { get; }
 
     public void Dispose() => _listener.Close();
 }

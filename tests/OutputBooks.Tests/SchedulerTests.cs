@@ -134,10 +134,6 @@ public class SchedulerTests
     public async Task MysqlDump_job_zips_the_database_once_per_gap_and_not_while_locked()
     {
         var config = SaveConfig();
-        // Off Windows, <MariaDbDir>/bin/mysqldump.exe is a link to Debian's mysqldump.
-        Directory.CreateDirectory(Path.GetDirectoryName(AppPaths.MysqlDump)!);
-        if (!File.Exists(AppPaths.MysqlDump))
-            File.CreateSymbolicLink(AppPaths.MysqlDump, "/usr/bin/mysqldump");
         var job    = new JobConfig { Type = JobTypes.MysqlDump, Name = "nightly", Path1 = NewFolder() };
         var runner = new JobRunner(_logger);
 
@@ -145,6 +141,18 @@ public class SchedulerTests
         {
             await Assert.ThrowsAsync<JobSkippedException>(() => runner.RunAsync(job, config, CancellationToken.None));
         }
+
+        // A dump that fails with more on stderr than a pipe holds still ends, as a failure.
+        Directory.CreateDirectory(Path.GetDirectoryName(AppPaths.MysqlDump)!);
+        File.Delete(AppPaths.MysqlDump);
+        File.WriteAllText(AppPaths.MysqlDump, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\nexit 2\n");
+        File.SetUnixFileMode(AppPaths.MysqlDump, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await Assert.ThrowsAsync<Exception>(() =>
+            runner.RunAsync(job, config, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(30)));
+
+        // Off Windows, <MariaDbDir>/bin/mysqldump.exe is a link to Debian's mysqldump.
+        File.Delete(AppPaths.MysqlDump);
+        File.CreateSymbolicLink(AppPaths.MysqlDump, "/usr/bin/mysqldump");
 
         await runner.RunAsync(job, config, CancellationToken.None);
 

@@ -127,13 +127,11 @@ public static class MysqlDumpHandler
 
         using var process = Process.Start(psi) ?? throw new Exception("Failed to start mysqldump process.");
 
-        // Waiting for exit before reading stderr relies on mysqldump writing little there, since
-        // output goes to --result-file.
+        // Drain stderr (mysqldump writes its warnings/errors there) while waiting for exit, so a
+        // full pipe cannot block the child. The token overload lets the drain honour cancellation.
+        var stderrTask = process.StandardError.ReadToEndAsync(token);
         await process.WaitForExitAsync(token);
-
-        // Drain stderr (mysqldump writes its warnings/errors there). Use the
-        // overload that accepts a token so this drain honours cancellation.
-        var stderr = await process.StandardError.ReadToEndAsync(token);
+        var stderr = await stderrTask;
 
         if (process.ExitCode != 0)
         {

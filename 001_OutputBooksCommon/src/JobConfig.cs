@@ -8,7 +8,7 @@ namespace OutputBooksCommon
     /// </summary>
     public class JobConfig
     {
-        public string Type { get; set; } = "webUrl"; // "webUrl" | "download" | "mysqlDump"
+        public string Type { get; set; } = JobTypes.WebUrl; // "webUrl" | "download" | "mysqlDump"
         public string Name { get; set; } = "";
         public string Url { get; set; } = "";
         public string AckUrl { get; set; } = "";

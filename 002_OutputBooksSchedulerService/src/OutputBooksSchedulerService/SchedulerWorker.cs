@@ -125,7 +125,7 @@ public class SchedulerWorker : BackgroundService
         // Name matters: SchedulerState keys off type+name+url+schedule.
         return new JobConfig
         {
-            Type     = "mysqlDump",
+            Type     = JobTypes.MysqlDump,
             Name     = "default-backup",
             Schedule = cron,
             Path1    = config.BackupPath1,
@@ -139,7 +139,7 @@ public class SchedulerWorker : BackgroundService
         // Name matters: SchedulerState keys off type+name+url+schedule.
         return new JobConfig
         {
-            Type     = "webUrl",
+            Type     = JobTypes.WebUrl,
             Name     = "default-cron",
             Url      = $"http://127.0.0.1:{config.Port}/index.php/cron/jobs",
             Schedule = "* * * * *",

@@ -22,13 +22,13 @@ public class JobRunner
     {
         switch (job.Type)
         {
-            case "webUrl":
+            case JobTypes.WebUrl:
                 await WebUrlHandler.RunAsync(job, _http, _logger, token);
                 break;
-            case "download":
+            case JobTypes.Download:
                 await DownloadHandler.RunAsync(job, _http, _logger, token);
                 break;
-            case "mysqlDump":
+            case JobTypes.MysqlDump:
                 await MysqlDumpHandler.RunAsync(job, config, _logger, token);
                 break;
             default:

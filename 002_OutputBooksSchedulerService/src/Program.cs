@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using OutputBooksCommon;
 using OutputBooksSchedulerService;
 
 internal class Program
@@ -11,7 +12,7 @@ internal class Program
             {
                 // This name is what the Windows service control manager uses to identify the
                 // service.
-                options.ServiceName = "OutputBooksScheduler";
+                options.ServiceName = ServiceNames.Scheduler;
             })
             .ConfigureServices(services =>
             {

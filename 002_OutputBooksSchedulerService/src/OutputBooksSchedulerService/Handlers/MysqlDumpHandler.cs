@@ -36,11 +36,11 @@ public static class MysqlDumpHandler
             // after start is never blocked.
             if (last != DateTime.MinValue && gap < _minGap)
             {
-                var haveWaited = _minGap - gap;
+                var remainingWait = _minGap - gap;
                 throw new JobSkippedException(
                     $"last scheduled backup completed {(int)gap.TotalMinutes}min ago; " +
                     $"min gap is {(int)_minGap.TotalMinutes}min, " +
-                    $"~{(int)Math.Ceiling(haveWaited.TotalMinutes)}min before retry.");
+                    $"~{(int)Math.Ceiling(remainingWait.TotalMinutes)}min before retry.");
             }
 
             await RunDumpAndCopy(job, config, logger, token);

@@ -14,7 +14,7 @@ public class SchedulerWorker : BackgroundService
     private readonly JobRunner      _runner;
     private readonly AppLogger      _logger = new("scheduler.log");
     private readonly HashSet<string> _runningJobs = new();
-    private readonly object         _stateLock = new();
+    private readonly object         _runningJobsLock = new();
 
     public SchedulerWorker()
     {
@@ -198,7 +198,7 @@ public class SchedulerWorker : BackgroundService
             return false;
 
         // The check and add happen under one lock so two ticks cannot both start the same job.
-        lock (_stateLock)
+        lock (_runningJobsLock)
         {
             if (_runningJobs.Contains(key))
                 return false;       // already running; skip this tick
@@ -241,7 +241,7 @@ public class SchedulerWorker : BackgroundService
         }
         finally
         {
-            lock (_stateLock)
+            lock (_runningJobsLock)
             {
                 // Always released, including on cancellation, so a job can never stay blocked
                 // after it finishes.

@@ -355,7 +355,7 @@ namespace OutputBooksManager
             }
             catch (Exception ex)
             {
-                _logger.LogError($"Failed to open server URL in browser", ex);
+                _logger.LogError("Failed to open server URL in browser", ex);
             }
         }
 

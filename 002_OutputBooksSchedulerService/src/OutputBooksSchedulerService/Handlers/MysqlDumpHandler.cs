@@ -135,7 +135,7 @@ public static class MysqlDumpHandler
 
         if (process.ExitCode != 0)
         {
-            logger.LogError($"mysqldump exit {process.ExitCode}: {stderr}", null);
+            logger.LogError($"mysqldump exit {process.ExitCode}: {stderr}");
             throw new Exception($"mysqldump failed (exit {process.ExitCode}): {stderr}");
         }
     }
